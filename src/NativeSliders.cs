@@ -114,7 +114,7 @@ namespace ValheimBarber
             if (d.ModeRow != null && d.ModeRow.activeSelf != Plugin.EyesEnabled)
                 d.ModeRow.SetActive(Plugin.EyesEnabled);
             string modeAction = Translations.Text("edit");
-            string modeName = Translations.Text(HairSession.Mode == HairMode.Hair ? "hair" : "eyes");
+            string modeName = Translations.Text(HairSession.Mode == HairSession.EditMode.Hair ? "hair" : "eyes");
             if (d.ModeLabel != null && d.ModeLabel.text != modeAction)
                 d.ModeLabel.text = modeAction;
             if (d.ModeValue != null && d.ModeValue.text != modeName)

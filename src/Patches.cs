@@ -33,6 +33,7 @@ internal static class Patches
         // stays.
         TryPatch(h, typeof(Player), "SetHairColor", nameof(SetHairColor_Prefix));
         TryPatch(h, typeof(PlayerCustomizaton), "OnCancel", nameof(OnCancel_Prefix));
+        TryPatch(h, typeof(Player), "Awake", nameof(Awake_Prefix));
     }
 
     private static void TryPatch(Harmony h, Type type, string method, string prefix)
@@ -71,6 +72,12 @@ internal static class Patches
     /// caller goes through.
     /// </summary>
     private static bool SetHairColor_Prefix() => !InVanillaUpdate || !HairSession.CustomActive;
+
+    /// <summary>
+    /// Every player the game creates gets its glowing eyes: the local one, other clients' and the
+    /// panel's preview alike.
+    /// </summary>
+    private static void Awake_Prefix(Player __instance) => __instance.gameObject.AddComponent<EyeGlow>();
 
     private static void OnCancel_Prefix()
     {
