@@ -43,7 +43,7 @@ while ((line = Console.ReadLine()) != null)
             default: Console.WriteLine($"unknown command: {line}"); break;
         }
     }
-    catch (Exception e) when (e is FormatException || e is ArgumentException || e is ArgumentOutOfRangeException || e is ArgumentNullException)
+    catch (Exception e) when (e is FormatException || e is ArgumentException)
     {
         Console.WriteLine($"bad command: {line}");
     }
