@@ -247,7 +247,6 @@ public class Scene
     /// <summary>The visible rows of the panel, each a line of texts and sliders.</summary>
     public IEnumerable<string> ScreenLines()
         => Canvas.GetComponentsInChildren<Component>().Where(c => c is TMP_Text || c is Slider)
-            .Where(c => !(c is TMP_Text && c.GetComponentInParent<Button>() is Button b && b.transform != c.transform.parent))
             .GroupBy(c => Math.Round(ScreenRect(c).center.y)).OrderByDescending(g => g.Key)
             .Select(g => string.Join(" | ", g.OrderBy(c => ScreenRect(c).x).Select(c => c is Slider s
                 ? FormattableString.Invariant($"[{s.value:0.###} of {s.minValue:0.###}-{s.maxValue:0.###}]")

@@ -127,8 +127,7 @@ public class JobTests : PluginTest
     public void EyeColour()
     {
         var s = Start();
-        s.Click(">", 2);
-        s.Frames(1);
+        EyesMode(s);
         s.Drag(1, 1f);
         s.Drag(2, 0.5f);
         s.Drag(3, 0f);
@@ -145,8 +144,7 @@ public class JobTests : PluginTest
     public void Cancel()
     {
         var s = Start();
-        s.Click(">", 2);
-        s.Frames(1);
+        EyesMode(s);
         s.Drag(4, 0.5f);
         s.Frames(1);
         Assert.True(s.Click("Cancel"));
@@ -158,8 +156,7 @@ public class JobTests : PluginTest
         s.Local.m_customData[EyeKey] = "1;0;0;2";
         s.Panel.m_rootPanel.SetActive(true);
         s.Frames(1);
-        s.Click(">", 2);
-        s.Frames(1);
+        EyesMode(s);
         s.Drag(2, 1f);
         s.Click("Cancel");
         s.Frames(2);
@@ -200,8 +197,7 @@ public class JobTests : PluginTest
     public void OtherPlayers()
     {
         var s = Start();
-        s.Click(">", 2);
-        s.Frames(1);
+        EyesMode(s);
         s.Drag(1, 1f);
         s.Drag(2, 0f);
         s.Frames(6);
@@ -228,8 +224,7 @@ public class JobTests : PluginTest
     public void OlderSaves()
     {
         var s = Start(s => s.Local.m_customData[EyeKey] = "0.5;1;2");
-        s.Click(">", 2);
-        s.Frames(1);
+        EyesMode(s);
         Near(new[] { 0.25f, 0.5f, 1f, 2f }, Values(s));
         Near(new Vector3(0.5f, 1f, 2f), ZdoEyes(s));
     }

@@ -51,6 +51,13 @@ public abstract class PluginTest : IDisposable
 
     protected static void Stop(Scene s) => s.Destroy();
 
+    /// <summary>Clicks the Edit row's right button, as a user does, and lets a frame show the eyes.</summary>
+    protected static void EyesMode(Scene s)
+    {
+        Assert.True(s.Click(">", 2));
+        s.Frames(1);
+    }
+
     protected static string[] Lines(Scene s) => s.ScreenLines().ToArray();
 
     protected static float[] Values(Scene s) => s.Sliders.Select(x => x.value).ToArray();

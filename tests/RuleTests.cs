@@ -54,8 +54,7 @@ public class RuleTests : PluginTest
         HairSession.SetFromNative(new Color(1f, 0.5f, 0f), 0.01f);
         Near(new Vector3(0.1f, 0.05f, 0f), s.Local.m_hairColor);
 
-        s.Click(">", 2);
-        s.Frames(1);
+        EyesMode(s);
         HairSession.SetFromNative(new Color(1f, 0.5f, 0f), 5f);
         Assert.Equal("1;0.5;0;4", Saved(s.Local));
         HairSession.SetFromNative(new Color(1f, 0.5f, 0f), 0f);
