@@ -298,88 +298,88 @@ namespace ValheimBarber
             if (data.Wood == null)
                 Plugin.Log.LogWarning("Quadro de madeira não encontrado, o painel não vai crescer.");
 
-            // upper takes the slider with the smaller or equal world y, which is the one drawn
+            // lower takes the slider with the smaller or equal world y, which is the one drawn
             // lower on screen when world y points up. The new rows are stacked beneath it.
-            Slider upper = toneSlider.transform.position.y <= levelSlider.transform.position.y ? toneSlider : levelSlider;
-            Slider lower = upper == toneSlider ? levelSlider : toneSlider;
-            Transform upperRow = RowOf(upper);
+            Slider lower = toneSlider.transform.position.y <= levelSlider.transform.position.y ? toneSlider : levelSlider;
+            Slider upper = lower == toneSlider ? levelSlider : toneSlider;
             Transform lowerRow = RowOf(lower);
+            Transform upperRow = RowOf(upper);
 
-            RectTransform panel = upperRow.parent as RectTransform;
+            RectTransform panel = lowerRow.parent as RectTransform;
             if (panel == null) throw new Exception("slider sem pai RectTransform");
 
-            TMP_Text lowerLabel = FindLabel(lowerRow, lower.transform);
             TMP_Text upperLabel = FindLabel(upperRow, upper.transform);
+            TMP_Text lowerLabel = FindLabel(lowerRow, lower.transform);
 
             // When the row is the slider itself, its label is a separate sibling, so each cloned
             // row also needs a cloned label.
-            bool oneSliderPerRow = upperRow == upper.transform;
+            bool oneSliderPerRow = lowerRow == lower.transform;
             bool hasLayout = panel.GetComponent<LayoutGroup>() != null;
 
-            RectTransform upperLocal = (RectTransform)upperRow;
+            RectTransform lowerLocal = (RectTransform)lowerRow;
             float step = 0f;
             // step is the local distance between the two rows when they share a parent. Below 1 it
             // falls back to 54 local units.
-            if (lowerRow.parent == panel)
-                step = Mathf.Abs(((RectTransform)lowerRow).anchoredPosition.y - upperLocal.anchoredPosition.y);
+            if (upperRow.parent == panel)
+                step = Mathf.Abs(((RectTransform)upperRow).anchoredPosition.y - lowerLocal.anchoredPosition.y);
             if (step < 1f) step = 54f;
 
             // passo real em coordenada de tela: é o que se desce nas linhas que ficam embaixo
             float screenStep = 0f;
-            if (TryGetScreenRect(lower.transform as RectTransform, out Rect rLower)
-                && TryGetScreenRect(upper.transform as RectTransform, out Rect rUpper))
-                screenStep = Mathf.Abs(rLower.center.y - rUpper.center.y);
+            if (TryGetScreenRect(upper.transform as RectTransform, out Rect rUpper)
+                && TryGetScreenRect(lower.transform as RectTransform, out Rect rLower))
+                screenStep = Mathf.Abs(rUpper.center.y - rLower.center.y);
             // The screen distance between slider centers drives the shift of the elements below.
             // When it cannot be measured, the local step is used.
             if (screenStep < 1f) screenStep = step;
 
-            // limiar em pixels de tela: a base do slider de cima
-            float threshold = TryGetScreenRect(upper.transform as RectTransform, out Rect upperScreen)
-                ? upperScreen.yMin : 0f;
+            // limiar em pixels de tela: a base do slider de baixo
+            float threshold = TryGetScreenRect(lower.transform as RectTransform, out Rect lowerScreen)
+                ? lowerScreen.yMin : 0f;
             // num painel com layout o próprio layout reposiciona as linhas
             List<RectTransform> toShift = hasLayout
                 ? new List<RectTransform>()
-                : CollectBelow(data.Wood, upper.transform, upper.transform, threshold);
+                : CollectBelow(data.Wood, lower.transform, lower.transform, threshold);
 
-            // Order sets channels: lower becomes red and upper becomes green. SetupSlider mutes
+            // Order sets channels: upper becomes red and lower becomes green. SetupSlider mutes
             // their persistent listeners, so they no longer drive the game's own hair tone and
             // level.
-            SetupSlider(pc, lower, 0);
-            SetupSlider(pc, upper, 1);
-            if (lowerLabel != null) StripLocalize(lowerLabel.gameObject);
+            SetupSlider(pc, upper, 0);
+            SetupSlider(pc, lower, 1);
             if (upperLabel != null) StripLocalize(upperLabel.gameObject);
+            if (lowerLabel != null) StripLocalize(lowerLabel.gameObject);
 
-            // In a layout group, stacking follows sibling order. Clones go right after upperRow,
+            // In a layout group, stacking follows sibling order. Clones go right after lowerRow,
             // and insert advances, so each label precedes its row.
-            int insert = upperRow.GetSiblingIndex() + 1;
+            int insert = lowerRow.GetSiblingIndex() + 1;
             List<RectTransform> inserted = new List<RectTransform>();
             string[] tags = { "Blue", "Brightness" };
             for (int k = 0; k < 2; k++)
             {
                 int idx = 2 + k;
-                // The new rows sit one and two steps below the upper row. With step 54, the
+                // The new rows sit one and two steps below the lower row. With step 54, the
                 // offsets are −54 and −108.
                 Vector2 offset = new Vector2(0f, -step * (k + 1));
 
                 TMP_Text label = null;
-                if (oneSliderPerRow && upperLabel != null)
+                if (oneSliderPerRow && lowerLabel != null)
                 {
-                    GameObject lbl = UnityEngine.Object.Instantiate(upperLabel.gameObject, upperLabel.transform.parent);
+                    GameObject lbl = UnityEngine.Object.Instantiate(lowerLabel.gameObject, lowerLabel.transform.parent);
                     lbl.name = "ValheimBarber_Label_" + tags[k];
                     StripLocalize(lbl);
                     if (hasLayout) lbl.transform.SetSiblingIndex(insert++);
-                    else ((RectTransform)lbl.transform).anchoredPosition = ((RectTransform)upperLabel.transform).anchoredPosition + offset;
+                    else ((RectTransform)lbl.transform).anchoredPosition = ((RectTransform)lowerLabel.transform).anchoredPosition + offset;
                     label = lbl.GetComponent<TMP_Text>();
                     inserted.Add((RectTransform)lbl.transform);
                 }
 
-                // Clones of the already configured upper row. SetupSlider runs again on each
+                // Clones of the already configured lower row. SetupSlider runs again on each
                 // clone, so it gets its own index, range, tint and listener.
-                GameObject row = UnityEngine.Object.Instantiate(upperRow.gameObject, panel);
+                GameObject row = UnityEngine.Object.Instantiate(lowerRow.gameObject, panel);
                 row.name = "ValheimBarber_Row_" + tags[k];
                 StripLocalize(row);
                 if (hasLayout) row.transform.SetSiblingIndex(insert++);
-                else ((RectTransform)row.transform).anchoredPosition = upperLocal.anchoredPosition + offset;
+                else ((RectTransform)row.transform).anchoredPosition = lowerLocal.anchoredPosition + offset;
                 inserted.Add((RectTransform)row.transform);
 
                 // When the row contains its own label, the first text in the clone is taken as
@@ -395,13 +395,13 @@ namespace ValheimBarber
                 data.Labels[idx] = label;
             }
 
-            data.Sliders[0] = lower;
-            data.Sliders[1] = upper;
-            data.Labels[0] = lowerLabel;
-            data.Labels[1] = upperLabel;
+            data.Sliders[0] = upper;
+            data.Sliders[1] = lower;
+            data.Labels[0] = upperLabel;
+            data.Labels[1] = lowerLabel;
 
             // desce o que está abaixo o equivalente a duas linhas novas
-            float addLocalY = screenStep * 2f * WorldPerPixel(upper.transform as RectTransform);
+            float addWorldY = screenStep * 2f * WorldPerPixel(lower.transform as RectTransform);
             // Moves by two screen steps, converted to world units and applied to world position,
             // so the distance is the same whatever each element's scale. For example, a 50 pixel
             // step at 0.01 world per pixel moves 1.0 world unit.
@@ -409,25 +409,25 @@ namespace ValheimBarber
             {
                 if (t.parent != null && t.parent.GetComponent<LayoutGroup>() != null)
                     Plugin.Log.LogWarning($"'{t.name}' está num LayoutGroup, mover ele pode não funcionar.");
-                t.position -= new Vector3(0f, addLocalY, 0f);
+                t.position -= new Vector3(0f, addWorldY, 0f);
             }
             // Forces the layout to run now, so the positions measured below are current.
             if (hasLayout) LayoutRebuilder.ForceRebuildLayoutImmediate(panel);
 
             // Takes the smallest bottom edge, which is the lowest point on screen, among the new
             // and shifted elements. The frame grows only when at least one of them was measured.
-            float topMost = float.MaxValue;
+            float lowestScreenY = float.MaxValue;
             foreach (RectTransform t in inserted.Concat(toShift))
-                if (TryGetScreenRect(t, out Rect r)) topMost = Mathf.Min(topMost, r.yMin);
-            if (topMost < float.MaxValue) GrowToFit(data.Wood, topMost);
+                if (TryGetScreenRect(t, out Rect r)) lowestScreenY = Mathf.Min(lowestScreenY, r.yMin);
+            if (lowestScreenY < float.MaxValue) GrowToFit(data.Wood, lowestScreenY);
 
             // The selector is placed by world offsets, so it is built only without a layout group.
             // Its failure is logged on its own, so the sliders stay usable.
             if (!hasLayout)
             {
-                // lowerRow and lowerLabel are the highest row and label of the block. The selector
+                // upperRow and upperLabel are the highest row and label of the block. The selector
                 // therefore takes the top position, and everything from there down moves.
-                try { BuildModeSelector(pc, data, panel, lowerRow, lowerLabel); }
+                try { BuildModeSelector(pc, data, panel, upperRow, upperLabel); }
                 catch (Exception e) { Plugin.Log.LogError($"Não deu pra criar a linha Editar (Cabelo/Olhos): {e}"); }
             }
 
@@ -465,12 +465,12 @@ namespace ValheimBarber
             // pixels.
             float gap = Mathf.Max(0f, beardScreen.yMin - contentTop);
             float need = beardScreen.height + gap;
-            float wdpp = WorldPerPixel(beardRow);
+            float worldPerPixel = WorldPerPixel(beardRow);
 
             // abre espaço: tudo que está abaixo desce a altura da linha nova
             List<RectTransform> belowBeard = CollectBelow(data.Wood, rowsParent, null, contentTop);
             foreach (RectTransform t in belowBeard)
-                t.position = t.position - new Vector3(0f, need * wdpp, 0f);
+                t.position = t.position - new Vector3(0f, need * worldPerPixel, 0f);
 
             // Instantiated under the same parent with local values kept, so the clone starts
             // exactly on the beard row.
@@ -483,7 +483,7 @@ namespace ValheimBarber
             RectTransform selector = (RectTransform)selectorGo.transform;
             // Lifts the clone so its top meets contentTop. The pixel offset is converted to world
             // units with the beard row's ratio.
-            selector.position += new Vector3(0f, (contentTop - beardScreen.yMax) * wdpp, 0f);
+            selector.position += new Vector3(0f, (contentTop - beardScreen.yMax) * worldPerPixel, 0f);
 
             TMP_Text value = null;
             // The value text is found by the same relative path that the game's selected beard
