@@ -73,7 +73,7 @@ namespace ValheimBarber
         /// <summary>Server-configured default brightness, clamped to 0-4.</summary>
         internal static float DefaultBrightness
             => Plugin.CfgEyeDefaultBrightness != null
-                ? Mathf.Clamp(Plugin.CfgEyeDefaultBrightness.Value, 0f, 4f)
+                ? Mathf.Clamp(Plugin.CfgEyeDefaultBrightness.Value, 0f, HairSession.EyeMaxBrightness)
                 : 1f;
 
         /// <summary>The RGB + brightness the wearer has set. The eyes default to the server's configured colour and brightness,

@@ -594,8 +594,8 @@ namespace ValheimBarber
             MutePersistent(slider.onValueChanged);
             // Channels range 0 to 1 and brightness 0.1 to 2. Sync later adjusts the brightness
             // range.
-            slider.minValue = idx == 3 ? 0.1f : 0f;
-            slider.maxValue = idx == 3 ? 2f : 1f;
+            slider.minValue = idx == 3 ? HairSession.MinBrightness : 0f;
+            slider.maxValue = idx == 3 ? HairSession.MaxBrightness : 1f;
             slider.wholeNumbers = false;
             // The lambda captures the panel, so OnChanged reads every slider of this panel.
             slider.onValueChanged.AddListener(_ => OnChanged(pc));
