@@ -248,7 +248,7 @@ namespace ValheimBarber
             var hue = max > 0.0001f ? new Color(v.x / max, v.y / max, v.z / max, 1f) : Color.black;
             // Past 1, brightness grows more slowly and only in the emission; the base colour stays
             // at 1x at most.
-            float bright = max <= 1f ? max : 1f + (max - 1f) * Interval;
+            float bright = max <= 1f ? max : 1f + (max - 1f) * 0.25f;
             var shape = hue * Mathf.Min(max, 1f); shape.a = 1f;      // eye shape, 1x max
             var halo = hue * bright; halo.a = 1f;                    // emission
             // Each property is set only if the shader has it, because the material may come from

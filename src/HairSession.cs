@@ -75,9 +75,8 @@ namespace ValheimBarber
             if (pc != _active || !PanelActive(pc) || !NativeSliders.IsReplaced(pc)) return;
             var player = HairColor.GetPlayer(pc);
             if (player == null) return;
-            var hv = HairValue;
             // Hair is written every frame while the panel is up.
-            HairColor.Set(player, hv);
+            HairColor.Set(player, HairValue);
             // Eyes are only written once there is a saved value or the player has edited them.
             bool eyesChanged = _eyeTouched && !EyeData.Matches(player, _eyeRgb, _eyeIntensity);
             if (eyesChanged) EyeData.Set(player, _eyeRgb, _eyeIntensity);
